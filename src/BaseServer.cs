@@ -326,7 +326,7 @@ out PROCESS_INFORMATION lpProcessInformation);
             if (deviceId != null)
             {
                 if (deviceType == DeviceType.Thumbking && ClientsCounters != null && ClientsCounters.ContainsKey(deviceId) && --ClientsCounters[deviceId] == 0
-                    || deviceType == DeviceType.MCU && --ClientsCounter == 0)
+                    || deviceType == DeviceType.McuCard && --ClientsCounter == 0)
                 {
                     //send to server close message so he  can dispose 
                     using (NamedPipeClientStream pipeServer =

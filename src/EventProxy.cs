@@ -4,8 +4,6 @@ using System.Runtime.Remoting.Lifetime;
 
 namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
 {
-    public delegate void ConnectedDevicesEvent(System.Collections.Generic.List<string> devices);
-
     public class EventProxy : MarshalByRefObject
     {
         // Specify that this method should last

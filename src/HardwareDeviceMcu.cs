@@ -5,8 +5,6 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
     using Intel.GALDETRO.Wrappers.FtdiWrapper;
 
 
-    public delegate void ServerUpDown();
-
     [Serializable]
     public partial class HardwareDeviceMcuCardCommon : IHardwareDeviceManager, IServerStatusUpdate
     {

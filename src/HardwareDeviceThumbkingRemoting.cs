@@ -1,13 +1,13 @@
 using System;
-using Intel.GALDETRO.Wrappers.Ftdi;
+using Intel.GALDETRO.Wrappers.FtdiWrapper;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting;
 using System.ServiceProcess;
 using System.Runtime.Remoting.Channels.Tcp;
-using Intel.GALDETRO.Wrappers.Ftdi;
+using Intel.GALDETRO.Wrappers.FtdiWrapper;
 using Intel.GALDETRO.Hardware.HardwareDeviceManager;
-using Intel.GALDETRO.Paths;
+using Intel.GALDETRO.Common.Paths;
 
 namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
 {
