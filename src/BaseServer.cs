@@ -256,6 +256,7 @@ out PROCESS_INFORMATION lpProcessInformation);
                 CreateProcess(procName, null, IntPtr.Zero, IntPtr.Zero,
                                         false, 0x08000000, IntPtr.Zero, null,
                                         ref startupInfo, out processInfo);
+                Thread.Sleep(2000);
 
                 if (IsServerRunning() == false)
                     throw new Exception("Failed to start TTK2_Server");
