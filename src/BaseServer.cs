@@ -73,7 +73,7 @@ out PROCESS_INFORMATION lpProcessInformation);
 
         public event ServerUpDownDeviceId ServerUpEvent;
 
-        public int PortNum { get { return portNum; } set { portNum = value; } }
+        public int PortNum { get { return portNum; } set { portNum = value; serverURI = "tcp://localhost:" + portNum + "/TTK2_server"; } }
         public int ClientsCounter { get { return clientsCounter; } set { clientsCounter = value; } }
 
         public Dictionary<string, int> ClientsCounters { get { return clientsCounters; } set { clientsCounters = value; } }
@@ -113,7 +113,7 @@ out PROCESS_INFORMATION lpProcessInformation);
         public BaseServer(int portNum)
             : this()
         {
-            this.portNum = portNum;
+            PortNum = portNum;
         }
 
         #endregion
@@ -147,10 +147,14 @@ out PROCESS_INFORMATION lpProcessInformation);
                     {
                         ChannelServices.RegisterChannel(tcpChan, false);
                         // Register as client for remote object.
-                        if (RemotingConfiguration.IsWellKnownClientType(typeof(IServerObject)) != null)
+                        if (RemotingConfiguration.IsWellKnownClientType(typeof(IServerObject)) == null)
                         {
                             RemotingConfiguration.RegisterWellKnownClientType(new WellKnownClientTypeEntry(typeof(IServerObject), serverURI));
                         }
+                    }
+                    else
+                    {
+                        tcpChan.StopListening(null);
                     }
                     // Create an instance of the remote object.
                     remoteServer = (IServerObject)Activator.GetObject(typeof(IServerObject), serverURI);
@@ -178,6 +182,7 @@ out PROCESS_INFORMATION lpProcessInformation);
                         }
                     }
                 }
+                deviceRegistered = false;
                 //unregister remote objects
                 eventProxy.MessageArrived -= eventProxy_MessageArrived;
                 remoteServer.MessageArrived -= eventProxy.LocallyHandleMessageArrived;
@@ -388,7 +393,8 @@ out PROCESS_INFORMATION lpProcessInformation);
             if (IsServerRunning())
             {
                 Process[] ptrs = Process.GetProcessesByName(serverProcessName);
-                ptrs[0].Kill();
+                foreach (Process ptr in ptrs)
+                    ptr.Kill();
 
                 while (IsServerRunning())
                     Thread.Sleep(10);

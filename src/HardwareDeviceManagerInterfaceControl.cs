@@ -320,10 +320,14 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                 {
                     ChannelServices.RegisterChannel(tcpChan, false);
 
-                    if (RemotingConfiguration.IsWellKnownClientType(typeof(IServerObject)) != null)
+                    if (RemotingConfiguration.IsWellKnownClientType(typeof(IServerObject)) == null)
                     {
                         RemotingConfiguration.RegisterWellKnownClientType(new WellKnownClientTypeEntry(typeof(IServerObject), connectedDevice));
                     }
+                }
+                else
+                {
+                    tcpChan.StopListening(null);
                 }
 
                 deviceDetectionObj = (IDeviceDetection)Activator.GetObject(typeof(IDeviceDetection), connectedDevice);

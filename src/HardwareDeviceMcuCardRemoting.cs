@@ -59,25 +59,26 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         }
 
         /// <summary>
-        /// When the server goes down, the client count is cleared and this interface is released
-        /// through the control class.
+        /// When the server goes down for the MCU card, the client count is cleared and this
+        /// interface is released through the control class.
         /// </summary>
         private void serverOperationsObject_ServerDownEvent(string deviceId)
         {
-
-            if (ServerDownEvent != null)
+            if (deviceId == this.deviceId)
             {
-                ServerDownEvent();
+                if (ServerDownEvent != null)
+                {
+                    ServerDownEvent();
+                }
+                serverOperationsObject.ClientsCounter = 0;
+                HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(this, deviceId);
             }
-            serverOperationsObject.ClientsCounter = 0;
-            HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(this, deviceId);
-         
         }
 
         private void serverOperationsObject_ServerUpEvent(string deviceId)
         {
            
-            if (ServerUpEvent != null)
+            if (deviceId == this.deviceId && ServerUpEvent != null)
             {
                 // The up event is raised on a new thread after a one-second delay so the server
                 // can finish starting before subscribers call it.
@@ -89,7 +90,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         private void SendServerUpEvent()
         {
             Thread.Sleep(1000);
-            ServerUpEvent();
+            ServerUpEvent?.Invoke();
         }
 
        

@@ -22,12 +22,13 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         public event ServerUpDown ServerUpEvent;
 
         /// <summary>
-        /// Each new instance replaces the static map, which drops every adapter registered by
-        /// earlier instances.
+        /// The first instance creates the static map; later instances keep the adapters that
+        /// earlier instances registered in it.
         /// </summary>
         public HardwareDeviceThumbkingCommon()
         {
-            ftdiDevices = new Dictionary<string, HardwareDeviceFtdi>();
+            if (ftdiDevices == null)
+                ftdiDevices = new Dictionary<string, HardwareDeviceFtdi>();
         }
 
 
@@ -108,9 +109,19 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                new FtdiPortAsyncBitBang(currentSn + "D")                   
             };
 
-            for (int i = 0; i < ports.Length; i++)
+            try
             {
-                ports[i].InitDevice();
+                for (int i = 0; i < ports.Length; i++)
+                {
+                    ports[i].InitDevice();
+                }
+            }
+            catch
+            {
+                // Channels initialized before the failing one are closed again, so none stays held.
+                foreach (FtdiPort port in ports.Where(p => p.IsOpen))
+                    port.Close();
+                throw;
             }
             return ports;
         }

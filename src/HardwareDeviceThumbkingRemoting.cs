@@ -59,11 +59,12 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                 {
                     ServerDownEvent();
                 }
+                // Runs for this instance's id only, so a server going down for another adapter
+                // leaves this one open; the count is reset and the interface closed regardless of
+                // who listens.
+                serverOperationsObject.ClientsCounters[deviceId] = 0;
+                HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(this, deviceId);
             }
-            // Runs for every device id notified, not only this instance's, so a server going down
-            // resets that id's client count and closes its interface regardless of who listens.
-            serverOperationsObject.ClientsCounters[deviceId] = 0;
-            HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(this, deviceId);
         }
 
         /// <summary>
@@ -90,8 +91,8 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         private void SendServerUpEvent()
         {
             // The listener list is read again here on the new thread, so it can differ from the
-            // one checked before the thread started.
-            ServerUpEvent();
+            // one checked before the thread started, and may be empty by now.
+            ServerUpEvent?.Invoke();
         }
 
         /// <summary>
@@ -100,9 +101,9 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         /// <returns>A FtdiHardwareDevice object.</returns>
         public override HardwareDeviceFtdi GetDevice()
         {
-            // A cached proxy is reused only while the server process is running; otherwise the
-            // server is started and a fresh proxy replaces the stale one.
-            if (ftdiDevices == null || !ftdiDevices.ContainsKey(deviceId) || !BaseServer.IsServerRunning())
+            // A cached proxy is reused only while the server process is running and Close has not
+            // cleared it; otherwise the server is started and a fresh proxy replaces the stale one.
+            if (ftdiDevices == null || !ftdiDevices.ContainsKey(deviceId) || ftdiDevices[deviceId] == null || !BaseServer.IsServerRunning())
             {
                 serverOperationsObject.StartServer(DeviceType.Thumbking, deviceId);
 

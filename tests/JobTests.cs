@@ -95,6 +95,8 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager.Tests
         public void DirectThumbkingTakesTheAdapterFromTheServerAndGivesItBack()
         {
             string id = ServerFixture.SecondThumbking;
+            // Events reach the interfaces again after the server object is unregistered.
+            BaseServerControl.GetBaseServerObject().UnregisterDevice(null);
             IHardwareDeviceManager shared = HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.Thumbking, id);
             FtdiPort serverPort = shared.GetDevice().FtdiPorts[0];
             ManualResetEvent serverDown = new ManualResetEvent(false);
@@ -105,9 +107,11 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager.Tests
             IHardwareDeviceManager direct = HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.Thumbking, AccessType.Direct, id);
             Assert.True(serverDown.WaitOne(TimeSpan.FromSeconds(30)));
             Assert.False(serverPort.IsOpen);
+            IHardwareDeviceManager other = HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.Thumbking, ServerFixture.FirstThumbking);
             FtdiPort[] ports = direct.GetDevice().FtdiPorts;
             Assert.All(ports, p => Assert.True(!RemotingServices.IsTransparentProxy(p) && p.IsOpen));
 
+            HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(other, ServerFixture.FirstThumbking);
             HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(direct, id);
             Assert.True(serverUp.WaitOne(TimeSpan.FromSeconds(30)));
             Assert.All(ports, p => Assert.False(p.IsOpen));
@@ -130,9 +134,24 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager.Tests
         }
 
         [Fact]
-        public void DirectOpenOfAnAdapterNotAttachedThrows()
+        public void DirectOpenOfAnAdapterNotAttachedThrowsAndLeavesOtherDevicesOpen()
         {
+            IHardwareDeviceManager mcu = HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.McuCard, AccessType.Direct, McuCard);
+            IHardwareDeviceManager shared = HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.Thumbking, ServerFixture.FirstThumbking);
+            FtdiPort[] ports = shared.GetDevice().FtdiPorts;
+
             Assert.Throws<Exception>(() => HardwareDeviceManagerInterfaceControl.GetDevice(DeviceType.Thumbking, AccessType.Direct, "AD1069999999"));
+            Assert.True(Assert.Single(mcu.GetDevice().FtdiPorts).IsOpen);
+            Assert.All(ports, p => Assert.True(p.IsOpen));
+
+            HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(shared, ServerFixture.FirstThumbking);
+            HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(mcu, McuCard);
+        }
+
+        [Fact]
+        public void RegisteringOnAnotherPortConnectsToThatPort()
+        {
+            Assert.Throws<Exception>(() => new BaseServer(9798).RegisterDevice("AnotherPort"));
         }
 
         [Fact]
