@@ -151,6 +151,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager.Tests
         [Fact]
         public void RegisteringOnAnotherPortConnectsToThatPort()
         {
+            // Nothing listens on 9798: a client that connects there fails instead of reaching the server on 9797.
             Assert.Throws<Exception>(() => new BaseServer(9798).RegisterDevice("AnotherPort"));
         }
 
