@@ -16,7 +16,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
 {
     public class BaseServer
     {
-        #region PInvoky members and structs
+        #region PInvoke members and structs
         
         [DllImport("kernel32.dll")]
         private static extern bool CreateProcess(string lpApplicationName,

@@ -108,7 +108,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
 
             FtdiPort[] ports = new FtdiPort[1];
 
-            ports[0] = new FtdiPortSerialPort(currentSn + "B", 38400, 8, 0, 0); ;
+            ports[0] = new FtdiPortSerialPort(currentSn + "B", 38400, 8, 0, 0);
             ports[0].InitDevice();
 
              return ports;

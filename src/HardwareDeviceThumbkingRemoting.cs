@@ -5,7 +5,6 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting;
 using System.ServiceProcess;
 using System.Runtime.Remoting.Channels.Tcp;
-using Intel.GALDETRO.Wrappers.FtdiWrapper;
 using Intel.GALDETRO.Hardware.HardwareDeviceManager;
 using Intel.GALDETRO.Common.Paths;
 
