@@ -143,7 +143,7 @@ out PROCESS_INFORMATION lpProcessInformation);
                     channelProperties["port"] = 0;
                     channelProperties["rejectRemoteRequests"] = true;
                     tcpChan = new TcpChannel(channelProperties, clientProv, serverProv);
-                    if (!IsChanelRegistered(tcpChan))
+                    if (!IsChannelRegistered(tcpChan))
                     {
                         ChannelServices.RegisterChannel(tcpChan, false);
                         // Register as client for remote object.
@@ -216,7 +216,7 @@ out PROCESS_INFORMATION lpProcessInformation);
 
         }
 
-        private bool IsChanelRegistered(TcpChannel tcpChan)
+        private bool IsChannelRegistered(TcpChannel tcpChan)
         {
             if (tcpChan != null && deviceId != null)
                 foreach (IChannel regChan in ChannelServices.RegisteredChannels)
@@ -392,9 +392,9 @@ out PROCESS_INFORMATION lpProcessInformation);
         {
             if (IsServerRunning())
             {
-                Process[] ptrs = Process.GetProcessesByName(serverProcessName);
-                foreach (Process ptr in ptrs)
-                    ptr.Kill();
+                Process[] processes = Process.GetProcessesByName(serverProcessName);
+                foreach (Process process in processes)
+                    process.Kill();
 
                 while (IsServerRunning())
                     Thread.Sleep(10);

@@ -277,7 +277,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
         /// </summary>
         public static List<string> GetConnectedThumbkingDevices()
         {
-            string connectedDevice;
+            string serverUri;
             try
             {
                 StopTTK1Service();
@@ -288,7 +288,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                 BinaryServerFormatterSinkProvider serverProv;
                 TcpChannel tcpChan;
                 BaseServer inst = BaseServerControl.GetBaseServerObject(null);
-                 connectedDevice = "tcp://localhost:" + inst.PortNum + "/TTK2_server";
+                 serverUri = "tcp://localhost:" + inst.PortNum + "/TTK2_server";
 
 
                 // Detection runs inside the server, so it is started if it is not already running.
@@ -316,13 +316,13 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
 
                 // The channel is registered once per process by name; a second registration under
                 // the same name would fail.
-                if (!IsChanelRegistered(tcpChan))
+                if (!IsChannelRegistered(tcpChan))
                 {
                     ChannelServices.RegisterChannel(tcpChan, false);
 
                     if (RemotingConfiguration.IsWellKnownClientType(typeof(IServerObject)) == null)
                     {
-                        RemotingConfiguration.RegisterWellKnownClientType(new WellKnownClientTypeEntry(typeof(IServerObject), connectedDevice));
+                        RemotingConfiguration.RegisterWellKnownClientType(new WellKnownClientTypeEntry(typeof(IServerObject), serverUri));
                     }
                 }
                 else
@@ -330,7 +330,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                     tcpChan.StopListening(null);
                 }
 
-                deviceDetectionObj = (IDeviceDetection)Activator.GetObject(typeof(IDeviceDetection), connectedDevice);
+                deviceDetectionObj = (IDeviceDetection)Activator.GetObject(typeof(IDeviceDetection), serverUri);
                 deviceDetectionObj.ConnectedDevices += eventProxy.LocallyHandleConnectedDevices;
 
                 
@@ -400,7 +400,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
             }
         }
 
-        private static bool IsChanelRegistered(TcpChannel tcpChan)
+        private static bool IsChannelRegistered(TcpChannel tcpChan)
         {
                 if (tcpChan != null)
                 {
@@ -433,10 +433,10 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
 
             if (thumbkingInterfaces != null && thumbkingInterfaces.Count != 0)
             {
-				string s1 = thumbkingInterfaces.Keys.First();
-                if (thumbkingInterfaces[s1] is HardwareDeviceThumbkingDirect)
+                string firstDeviceId = thumbkingInterfaces.Keys.First();
+                if (thumbkingInterfaces[firstDeviceId] is HardwareDeviceThumbkingDirect)
                 {
-                    return thumbkingInterfaces.Keys.First();
+                    return firstDeviceId;
                 }
             }
 

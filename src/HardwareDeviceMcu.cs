@@ -65,10 +65,10 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                                 // removing it leaves the card serial; ports of one card collapse
                                 // into a single entry, e.g. "MC123A" and "MC123B" both give
                                 // "MC123".
-                                string s1 = devList[i].SerialNumber.Remove(devList[i].SerialNumber.Length - 1);
-                                if (!retval.Contains(s1))
+                                string cardSerialNumber = devList[i].SerialNumber.Remove(devList[i].SerialNumber.Length - 1);
+                                if (!retval.Contains(cardSerialNumber))
                                 {
-                                    retval.Add(s1);
+                                    retval.Add(cardSerialNumber);
                                 }
                             }
                         }
@@ -94,15 +94,15 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
             string currentSn = deviceId;
             if (currentSn == null)
             {
-                List<string> serailNumbers = GetCardSerialNumbers();
+                List<string> serialNumbers = GetCardSerialNumbers();
 
-                if (serailNumbers.Count == 0)
+                if (serialNumbers.Count == 0)
                 {
                     throw new Exception("Failed to detect MCU card.\nMake sure that there is no open instance of BIOS programmer.");
                 }
                 else
                 {
-                    currentSn = serailNumbers[0];
+                    currentSn = serialNumbers[0];
                 }
             }
 

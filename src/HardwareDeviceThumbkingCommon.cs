@@ -58,10 +58,10 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                         {
                             if (devList[i].SerialNumber.Contains("AD106") && !devList[i].SerialNumber.Contains("AD106CS"))
                             {
-                                string s1 = devList[i].SerialNumber.Remove(TK_SERIAL_DEVICE_ID_LOCATION);
-                                if (!retval.Contains(s1))
+                                string adapterId = devList[i].SerialNumber.Remove(TK_SERIAL_DEVICE_ID_LOCATION);
+                                if (!retval.Contains(adapterId))
                                 {
-                                    retval.Add(s1);
+                                    retval.Add(adapterId);
                                 }
                             }
                         }
