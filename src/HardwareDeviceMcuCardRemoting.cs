@@ -33,7 +33,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
             }
             else
             {
-                serverOperationsObject.StartServer(DeviceType.McuCard, "McuCard");
+                serverOperationsObject.StartServer(DeviceType.McuCard, deviceId);
 
                 HardwareDeviceMcuCardCommon.ftdiDevice = (HardwareDeviceFtdi)Activator.GetObject(typeof(HardwareDeviceFtdi), "tcp://localhost:" + serverOperationsObject.PortNum + "/FtdiDeviceMcuUri");
 
@@ -49,7 +49,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
            
             if (serverOperationsObject.ClientsCounter > 0)
             {
-                serverOperationsObject.CloseInterface(DeviceType.McuCard, "McuCard");
+                serverOperationsObject.CloseInterface(DeviceType.McuCard, deviceId);
             }
 
             if (serverOperationsObject.ClientsCounter == 0)
