@@ -58,9 +58,7 @@ namespace Intel.GALDETRO.Hardware.HardwareDeviceManager
                 {
                     ServerDownEvent();
                 }
-                // Runs for this instance's id only, so a server going down for another adapter
-                // leaves this one open; the count is reset and the interface closed regardless of
-                // who listens.
+                // The count is reset and the interface closed regardless of who listens.
                 serverOperationsObject.ClientsCounters[deviceId] = 0;
                 HardwareDeviceManagerInterfaceControl.CloseDeviceIntrerface(this, deviceId);
             }
